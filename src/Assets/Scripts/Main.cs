@@ -14,7 +14,8 @@ using Process = System.Diagnostics.Process;
 
 public class Main : MonoBehaviour
 {
-    private const string downloadUrl = "files.launcher.example/Standalone.zip";
+    [SerializeField] private string versionUrl = "https://api.launcher.example/common/version";
+    [SerializeField] private string downloadUrl = "https://files.launcher.example/Standalone.zip";
     private const string unpackDirectory = "game";
     private const string executableName = "IN.exe";
     
@@ -86,7 +87,7 @@ public class Main : MonoBehaviour
         byte[] postData = Encoding.UTF8.GetBytes(jsonData);
 
         
-        using UnityWebRequest www = new UnityWebRequest("https://api.launcher.example/common/version", "POST");
+        using UnityWebRequest www = new UnityWebRequest(versionUrl, "POST");
         
         www.uploadHandler = new UploadHandlerRaw(postData);
         www.downloadHandler = new DownloadHandlerBuffer();
@@ -126,7 +127,7 @@ public class Main : MonoBehaviour
         try
         {
             Debug.Log("Download started");
-            Uri dUri = new Uri("https://" + downloadUrl);
+            Uri dUri = new Uri(downloadUrl);
 
             webClient.DownloadFileCompleted += Unpack;
             webClient.DownloadProgressChanged += OnDownloadProgressChanged;
