@@ -20,7 +20,7 @@ public class LauncherTests : IDisposable
         server = Process.Start(new ProcessStartInfo("python3", "../../../../stubs/server.py 18080 1 1 " + Served) { UseShellExecute = false, RedirectStandardError = true });
         while (true)
             try { new TcpClient("127.0.0.1", 18080).Close(); return; }
-            catch (SocketException) { Thread.Sleep(50); }
+            catch (SocketException) when (!server.HasExited) { Thread.Sleep(50); }
     }
 
     // Types the input and ends it once `until` is printed; with no `until`, the launcher must quit by itself.
@@ -35,7 +35,10 @@ public class LauncherTests : IDisposable
         launcher.StandardInput.Write(input);
         var output = "";
         for (string line; (line = launcher.StandardOutput.ReadLine()) != null;)
-            if ((output += line + "\n").Contains(until ?? "\0")) break;
+        {
+            output += line + "\n";
+            if (until != null && output.Contains(until)) break;
+        }
         launcher.StandardInput.Close();
         output += launcher.StandardOutput.ReadToEnd();
         Assert.False(killed, output);
@@ -45,6 +48,7 @@ public class LauncherTests : IDisposable
     public void Dispose()
     {
         server?.Kill();
+        server?.WaitForExit();
         Directory.Delete(data, true);
     }
 
