@@ -146,11 +146,7 @@ namespace UnityEngine.Networking
         public Result result;
         public string error;
 
-        public UnityWebRequest(string url, string method)
-        {
-            this.url = url;
-            this.method = method;
-        }
+        public UnityWebRequest(string url, string method) => (this.url, this.method) = (url, method);
 
         public void SetRequestHeader(string name, string value) => client.Headers[name] = value;
 
