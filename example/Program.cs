@@ -1,5 +1,4 @@
 // The host, the Unity player's part: builds the scene, sends Start, runs a frame every 20 ms.
-// Launcher [versionUrl downloadUrl]: Enter clicks Play; the end of input closes.
 using System.Reflection;
 using System.Threading;
 using TMPro;

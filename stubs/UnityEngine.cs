@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: only what the scripts call and what the host (example/Program.cs) needs.
+// Stand-in for the Unity engine: only what the scripts and the host call.
 using System;
 using System.Collections;
 using System.Collections.Concurrent;
@@ -53,7 +53,7 @@ namespace UnityEngine
         }
     }
 
-    // A frame: as Unity's own SynchronizationContext does, runs what other threads post, then steps the coroutines.
+    // A frame runs what other threads post, then steps the coroutines.
     public class PlayerLoop : SynchronizationContext
     {
         readonly ConcurrentQueue<Action> posted = new ConcurrentQueue<Action>();
@@ -134,7 +134,6 @@ namespace UnityEngine.Networking
         public string text;
     }
 
-    // A real HTTP request: an HTTP error status is a ProtocolError, no connection a ConnectionError.
     public class UnityWebRequest : IDisposable
     {
         public enum Result { Success, ConnectionError, ProtocolError }

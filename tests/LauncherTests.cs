@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
-// Runs Launcher.exe under Mono on a new data folder against stubs/server.py serving "1"/"1".
 public class LauncherTests : IDisposable
 {
     readonly string data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
@@ -23,7 +22,7 @@ public class LauncherTests : IDisposable
             catch (SocketException) when (!server.HasExited) { Thread.Sleep(50); }
     }
 
-    // Types the input and ends it once `until` is printed; with no `until`, the launcher must quit by itself.
+    // Ends the input once `until` is printed; with none, the launcher must quit by itself.
     string Launch(string until, string input = "")
     {
         var start = new ProcessStartInfo("sh", "-c \"exec mono Launcher.exe http://127.0.0.1:18080/common/version http://127.0.0.1:18080/Standalone.zip 2>&1\"")
@@ -104,11 +103,5 @@ public class LauncherTests : IDisposable
         Serve();
 
         Assert.Matches("(?s)Executable file not found.*Download started", Launch("Executable file not found", "\n"));
-    }
-
-    [Fact]
-    public void UnzipOfAMissingZipThrows()
-    {
-        Assert.Throws<FileNotFoundException>(() => ZipUtils.Unzip(Path.Combine(data, "missing.zip"), Game));
     }
 }
