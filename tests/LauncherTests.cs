@@ -77,6 +77,9 @@ public class LauncherTests : IDisposable
         Serve();
         Launch("Play shows");
         File.WriteAllText(Path.Combine(Game, "stale.txt"), "");
+        Directory.Move(Served, data + "/away");
+        Assert.Contains("Error downloading archive", Launch("Download completed."));
+        Directory.Move(data + "/away", data + "/served");
         Launch("Play shows");
         Assert.False(File.Exists(Path.Combine(Game, "stale.txt")));
         Assert.True(File.Exists(Path.Combine(Game, "IN.exe")));

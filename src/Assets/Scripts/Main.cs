@@ -24,6 +24,7 @@ public class Main : MonoBehaviour
     [SerializeField] private Button Button;
     
     private WebClient webClient;
+    private RequestResponseJson newVersions;
 
 
     private void Start()
@@ -61,10 +62,8 @@ public class Main : MonoBehaviour
                 return;
             }
             
+            newVersions = response;
             StartCoroutine(StartDownload());
-            
-            PlayerPrefs.SetString("server_version", response.server_version);
-            PlayerPrefs.SetString("client_version",  response.client_version);
             
         }
         else
@@ -165,7 +164,16 @@ public class Main : MonoBehaviour
             }
             
             ZipUtils.Unzip(zipPath, outputPath);
+            if (newVersions != null)
+            {
+                PlayerPrefs.SetString("server_version", newVersions.server_version);
+                PlayerPrefs.SetString("client_version",  newVersions.client_version);
+            }
             ShowButton();
+        }
+        else
+        {
+            Debug.LogError("Error downloading archive: " + e.Error?.Message);
         }
     }
     
