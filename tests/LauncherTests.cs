@@ -97,6 +97,8 @@ public class LauncherTests : IDisposable
         Serve();
 
         Assert.Contains("IN started from " + Game, Launch(null, "\n"));
+        File.WriteAllText(Served + "/IN.exe", "");
+        Assert.DoesNotContain("Executable launched", Launch("Failed to execute", "\n"));
     }
 
     [Fact]

@@ -222,6 +222,7 @@ public class Main : MonoBehaviour
             {
                 // Start the process
                 Process.Start(startInfo);
+                Debug.Log("Executable launched.");
 
                 Application.Quit();
             }
@@ -231,8 +232,6 @@ public class Main : MonoBehaviour
             }
 
 
-
-            Debug.Log("Executable launched.");
         }
         else
         {
