@@ -50,7 +50,7 @@ public class Main : MonoBehaviour
 
                 var output = Path.Combine(Path.Combine(Application.persistentDataPath, unpackDirectory), executableName);
                 
-                if (System.IO.File.Exists(output))
+                if (File.Exists(output))
                 {
                     ShowButton();
                     return;
@@ -158,7 +158,7 @@ public class Main : MonoBehaviour
             var zipPath = Path.Combine(Application.persistentDataPath, "archive.zip");
             var outputPath = Path.Combine(Application.persistentDataPath, unpackDirectory);
             
-            if (System.IO.Directory.Exists(outputPath))
+            if (Directory.Exists(outputPath))
             {
                 DeleteDirectory(outputPath);
             }
@@ -210,7 +210,7 @@ public class Main : MonoBehaviour
         
         var executablePath = Path.Combine(Path.Combine(Application.persistentDataPath, unpackDirectory), executableName);
 
-        if (System.IO.File.Exists(executablePath))
+        if (File.Exists(executablePath))
         {
             // Create a new process
             ProcessStartInfo startInfo = new ProcessStartInfo();
