@@ -48,9 +48,9 @@ public class Main : MonoBehaviour
             {
                 Debug.Log("No update req");
 
-                var output = Path.Combine(Path.Combine(Application.persistentDataPath, unpackDirectory), executableName);
+                var executablePath = Path.Combine(Path.Combine(Application.persistentDataPath, unpackDirectory), executableName);
                 
-                if (File.Exists(output))
+                if (File.Exists(executablePath))
                 {
                     ShowButton();
                     return;
