@@ -126,11 +126,10 @@ public class Main : MonoBehaviour
         try
         {
             Debug.Log("Download started");
-            Uri dUri = new Uri(downloadUrl);
 
             webClient.DownloadFileCompleted += Unpack;
             webClient.DownloadProgressChanged += OnDownloadProgressChanged;
-            webClient.DownloadFileAsync(dUri, zipPath);
+            webClient.DownloadFileAsync(new Uri(downloadUrl), zipPath);
 
 
         }
